@@ -28,12 +28,12 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
 
         private readonly Dictionary<String, PPData> ppDataList = new Dictionary<String, PPData>();
         private readonly Dictionary<(String, String), String> parameterList = new Dictionary<(String, String), String>();
-        private readonly Dictionary<String, List<String>> eventLineList = new Dictionary<String, List<String>>();
+        private readonly List<(String, String)> eventLineList = new List<(String, String)>();
         private readonly Dictionary<String, String> databaseFieldList = new Dictionary<String, String>();
         private readonly Dictionary<String, PPSheetMetalTechnology> technologyList = new Dictionary<String, PPSheetMetalTechnology>();
-        private readonly Dictionary<String, List<Action<PPData>>> databaseValueChangeList = new Dictionary<String, List<Action<PPData>>>();
-        private readonly Dictionary<String, List<Func<String, Boolean>>> databaseEventList = new Dictionary<String, List<Func<String, Boolean>>>();
-        private readonly Dictionary<String, List<Func<String, Boolean>>> eventBeforeExecuteList = new Dictionary<String, List<Func<String, Boolean>>>();
+        private readonly List<(String, Action<PPData>)> databaseValueChangeList = new List<(String, Action<PPData>)>();
+        private readonly List<(String, Func<String, Boolean>)> databaseEventList = new List<(String, Func<String, Boolean>)>();
+        private readonly List<(String, Func<String, Boolean>)> eventBeforeExecuteList = new List<(String, Func<String, Boolean>)>();
         private TextWriter output;
 
         protected List<PPSheetMetalOperation> SheetMetalOperationList { get; } = new List<PPSheetMetalOperation>();
@@ -54,24 +54,9 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
             this.LoadDelegateEvent();
 
             List<PPDatabaseRecord> records = PPDatabaseRecord.Read(inToolpath).ToList();
-            foreach (PPDatabaseRecord inRecord in records)
-            {
-                if (inRecord.Name == "TECHNOLOGY")
-                {
-                    this.ReadTechnology(inRecord);
-                }
-                else if (inRecord.Name == "OPERATION")
-                {
-                    this.ReadOperation(inRecord);
-                }
-            }
-
+            records.RemoveAll(this.ReadDeclaration);
             this.InitializeGenerate();
-
-            foreach (PPDatabaseRecord inRecord in records.Where(inRecord => inRecord.Name != "TECHNOLOGY" && inRecord.Name != "OPERATION"))
-            {
-                this.ReplayRecord(inRecord);
-            }
+            records.ForEach(this.ReplayRecord);
         }
 
         public virtual void LoadNewPPData()
@@ -110,28 +95,28 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
 
         public void AddDelegateDatabaseValueChange(String inDataName, Action<PPData> inDelegate)
         {
-            AddToList(this.databaseValueChangeList, inDataName, inDelegate);
+            this.databaseValueChangeList.Add((inDataName, inDelegate));
         }
 
         public void AddDelegateDatabaseEvent(String inEventName, Func<String, Boolean> inDelegate)
         {
-            AddToList(this.databaseEventList, inEventName, inDelegate);
+            this.databaseEventList.Add((inEventName, inDelegate));
         }
 
         public void AddDelegateEventBeforeExecute(String inEventName, Func<String, Boolean> inDelegate)
         {
-            AddToList(this.eventBeforeExecuteList, inEventName, inDelegate);
+            this.eventBeforeExecuteList.Add((inEventName, inDelegate));
         }
 
         // Writes the event's definition lines, unless a delegate run before it returns false.
         public void ExecuteEvent(String inEventName)
         {
-            if (!RunDelegates(this.eventBeforeExecuteList, inEventName) || !this.eventLineList.TryGetValue(inEventName, out List<String> lines))
+            if (!RunDelegates(this.eventBeforeExecuteList, inEventName))
             {
                 return;
             }
 
-            foreach (String inLine in lines)
+            foreach ((String inName, String inLine) in this.eventLineList.Where(inEventLine => inEventLine.Item1 == inEventName))
             {
                 if (inLine.StartsWith('@'))
                 {
@@ -165,21 +150,11 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
             return Double.TryParse(inText, NumberStyles.Float, CultureInfo.InvariantCulture, out Double value) ? value : Double.NaN;
         }
 
-        private static void AddToList<T>(Dictionary<String, List<T>> inListByName, String inName, T inItem)
-        {
-            if (!inListByName.TryGetValue(inName, out List<T> items))
-            {
-                inListByName[inName] = items = new List<T>();
-            }
-
-            items.Add(inItem);
-        }
-
         // True when no delegate added for the name returns false; every one of them runs.
-        private static Boolean RunDelegates(Dictionary<String, List<Func<String, Boolean>>> inListByName, String inEventName)
+        private static Boolean RunDelegates(List<(String, Func<String, Boolean>)> inDelegateList, String inEventName)
         {
             Boolean isExecuted = true;
-            foreach (Func<String, Boolean> inDelegate in inListByName.GetValueOrDefault(inEventName, new List<Func<String, Boolean>>()))
+            foreach ((String inName, Func<String, Boolean> inDelegate) in inDelegateList.Where(inItem => inItem.Item1 == inEventName))
             {
                 isExecuted &= inDelegate(inEventName);
             }
@@ -200,7 +175,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
                 }
                 else if (!line.StartsWith(';') && equal > 0 && section == "EVENTS")
                 {
-                    AddToList(this.eventLineList, line.Substring(0, equal), line.Substring(equal + 1));
+                    this.eventLineList.Add((line.Substring(0, equal), line.Substring(equal + 1)));
                 }
                 else if (!line.StartsWith(';') && equal > 0)
                 {
@@ -209,22 +184,29 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
             }
         }
 
-        // TECHNOLOGY id NAME=number ...
-        private void ReadTechnology(PPDatabaseRecord inRecord)
+        // True for a declaration, read before the replay: TECHNOLOGY id NAME=number ..., or
+        // OPERATION NAME=id ..., where a list takes ids separated by commas.
+        private Boolean ReadDeclaration(PPDatabaseRecord inRecord)
         {
-            PPSheetMetalTechnology technology = new PPSheetMetalTechnology();
-            foreach (KeyValuePair<String, String> inField in inRecord.Fields.Skip(1))
+            if (inRecord.Name == "TECHNOLOGY")
             {
-                technology.SetData(inField.Key, ParseValue(inField.Value));
+                PPSheetMetalTechnology technology = new PPSheetMetalTechnology();
+                this.technologyList[inRecord.Fields[0].Key] = technology;
+                foreach (KeyValuePair<String, String> inField in inRecord.Fields.Skip(1))
+                {
+                    technology.SetData(inField.Key, ParseValue(inField.Value));
+                }
+
+                return true;
             }
 
-            this.technologyList[inRecord.Fields[0].Key] = technology;
-        }
+            if (inRecord.Name != "OPERATION")
+            {
+                return false;
+            }
 
-        // OPERATION NAME=id ..., where a list takes ids separated by commas.
-        private void ReadOperation(PPDatabaseRecord inRecord)
-        {
             PPSheetMetalOperation operation = new PPSheetMetalOperation();
+            this.SheetMetalOperationList.Add(operation);
             foreach (KeyValuePair<String, String> inField in inRecord.Fields)
             {
                 PropertyInfo property = typeof(PPSheetMetalOperation).GetProperty(inField.Key);
@@ -239,7 +221,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
                 }
             }
 
-            this.SheetMetalOperationList.Add(operation);
+            return true;
         }
 
         private void ReplayRecord(PPDatabaseRecord inRecord)
@@ -267,7 +249,7 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
                         ppData.Value = value;
                     }
 
-                    foreach (Action<PPData> inDelegate in this.databaseValueChangeList.GetValueOrDefault(inField.Key, new List<Action<PPData>>()))
+                    foreach ((String inName, Action<PPData> inDelegate) in this.databaseValueChangeList.Where(inItem => inItem.Item1 == inField.Key))
                     {
                         inDelegate(ppData);
                     }

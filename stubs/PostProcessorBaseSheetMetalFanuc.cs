@@ -173,13 +173,16 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc
                 {
                     section = line.Trim('[', ']');
                 }
-                else if (!line.StartsWith(';') && equal > 0 && section == "EVENTS")
-                {
-                    this.eventLineList.Add((line.Substring(0, equal), line.Substring(equal + 1)));
-                }
                 else if (!line.StartsWith(';') && equal > 0)
                 {
-                    this.parameterList[(section, line.Substring(0, equal))] = line.Substring(equal + 1);
+                    if (section == "EVENTS")
+                    {
+                        this.eventLineList.Add((line.Substring(0, equal), line.Substring(equal + 1)));
+                    }
+                    else
+                    {
+                        this.parameterList[(section, line.Substring(0, equal))] = line.Substring(equal + 1);
+                    }
                 }
             }
         }

@@ -53,10 +53,11 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak.Tests
         }
 
         [Fact]
-        public void ListsEachTechnologyWithScaledValuesAndAFocalAbove5000As330()
+        public void ListsEachTechnologyWithItsFeedAndScaledValuesAndAFocalAbove5000As330()
         {
-            String[] lines = Run(Declarations + "PROGRAM_BEGIN\n");
-            Assert.Equal(new[] { "%", "O1000", "P100 E7.5 R12 S4000 H1000 Q50 T0.2 F3000", "P110 E330 F6000" }, lines);
+            // The feed printed before the list is printed again in the list.
+            String[] lines = Run(Declarations + "FEEDRATE FEEDRATE=3000\nPROGRAM_BEGIN\n");
+            Assert.Equal(new[] { "F3000", "%", "O1000", "P100 E7.5 R12 S4000 H1000 Q50 T0.2 F3000", "P110 E330 F6000" }, lines);
         }
 
         [Fact]

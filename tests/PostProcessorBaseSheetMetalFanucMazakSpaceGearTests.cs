@@ -25,10 +25,10 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak.Tests
         public void NumbersTechnologiesInTheOrderFirstMetAndEqualOnesShareANumber()
         {
             // Technology 4 equals 1; operation 2 has no main technology, so its profile lists are numbered.
-            String[] lines = Run("TECHNOLOGY 1 Power=1\nTECHNOLOGY 2 Power=2\nTECHNOLOGY 3 Power=3\nTECHNOLOGY 4 Power=1\nTECHNOLOGY 5 Power=5\n" +
-                "OPERATION LeadInTechnology=2 MainTechnology=1 LeadOutTechnology=4\n" +
-                "OPERATION ProfileLeadInTechnologiesList=3 ProfileMainTechnologiesList=2,5 ProfileLeadOutTechnologiesList=4\nPROGRAM_BEGIN\nCUT_TECHNOLOGY,SHEETMETAL TECHNOLOGY=4\n");
-            Assert.Equal(new[] { "%", "O1000", "P100 S2", "P110 S1", "P120 S3", "P130 S5", "M98 P110" }, lines);
+            String[] lines = Run("TECHNOLOGY 1 Power=1\nTECHNOLOGY 2 Power=2\nTECHNOLOGY 3 Power=3\nTECHNOLOGY 4 Power=1\nTECHNOLOGY 5 Power=5\nTECHNOLOGY 6 Power=6\nTECHNOLOGY 7 Power=7\n" +
+                "OPERATION LeadInTechnology=2 MainTechnology=1 LeadOutTechnology=6\n" +
+                "OPERATION ProfileLeadInTechnologiesList=3 ProfileMainTechnologiesList=2,5 ProfileLeadOutTechnologiesList=4,7\nPROGRAM_BEGIN\nCUT_TECHNOLOGY,SHEETMETAL TECHNOLOGY=4\n");
+            Assert.Equal(new[] { "%", "O1000", "P100 S2", "P110 S1", "P120 S6", "P130 S3", "P140 S5", "P150 S7", "M98 P110" }, lines);
         }
 
         [Theory]

@@ -56,13 +56,13 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak
         {
             this.mazakTechnologyList = new List<PPSheetMetalTechnology>();
 
-            Double indi1 = Math.Round(this.GetParameterValue("MAZAK_SPECIFIC", "first_technology_subprogram_number"));
+            Double parameterValue = Math.Round(this.GetParameterValue("MAZAK_SPECIFIC", "first_technology_subprogram_number"));
             // A missing first number defaults to 1. A missing or zero increment defaults to 1.
             // With a first number of 100 and an increment of 10, technologies are numbered 100,
             // 110, 120 in the order they are first met.
-            Int32 currentTechnologyNumber = (Double.IsNaN(indi1)) ? 1 : (Int32)indi1;
-            indi1 = Math.Round(this.GetParameterValue("MAZAK_SPECIFIC", "increment_technology_subprogram_number"));
-            Int32 incrementTechnologyNumber = (Double.IsNaN(indi1) || UtilMath.IsEqual(indi1, 0)) ? 1 : (Int32)indi1;
+            Int32 currentTechnologyNumber = (Double.IsNaN(parameterValue)) ? 1 : (Int32)parameterValue;
+            parameterValue = Math.Round(this.GetParameterValue("MAZAK_SPECIFIC", "increment_technology_subprogram_number"));
+            Int32 incrementTechnologyNumber = (Double.IsNaN(parameterValue) || UtilMath.IsEqual(parameterValue, 0)) ? 1 : (Int32)parameterValue;
 
             foreach (PPSheetMetalOperation inOperation in this.SheetMetalOperationList)
             {
@@ -259,16 +259,16 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak
 
             if (!this.MAZAK_TECHNOLOGY_NUMBER.IsDataVoid())
             {
-                Double indi1 = this.MAZAK_TECHNOLOGY_NUMBER.Value;
+                Double technologyNumber = this.MAZAK_TECHNOLOGY_NUMBER.Value;
                 // An unchanged technology number is voided so the subprogram call is not written
                 // again. The last number is kept even when voided, so later repeats are also
                 // suppressed.
-                if (UtilMath.IsEqual(indi1, this.currentTechnoNumber))
+                if (UtilMath.IsEqual(technologyNumber, this.currentTechnoNumber))
                 {
                     this.MAZAK_TECHNOLOGY_NUMBER.DataVoid();
                 }
 
-                this.currentTechnoNumber = indi1;
+                this.currentTechnoNumber = technologyNumber;
             }
 
             // The feedrate is taken from the new technology and generated right away, so moves
@@ -319,9 +319,9 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak
             // The list event overwrites the number, the feedrate and its empty-format flag for
             // every entry. They are saved here and restored afterwards, so the program state after
             // the list matches the state before it.
-            Double indi1 = this.MAZAK_TECHNOLOGY_NUMBER.Value;
-            Double indi2 = this.FEEDRATE.Value;
-            Boolean isrc3 = this.FEEDRATE.IsEmptyInFormat;
+            Double savedTechnologyNumber = this.MAZAK_TECHNOLOGY_NUMBER.Value;
+            Double savedFeedrate = this.FEEDRATE.Value;
+            Boolean savedFeedrateIsEmptyInFormat = this.FEEDRATE.IsEmptyInFormat;
 
             foreach (PPSheetMetalTechnology inTechno in this.mazakTechnologyList)
             {
@@ -349,9 +349,9 @@ namespace ZalsaNia.Cam.NC.PostProcessors.BasesSheetMetal.Fanuc.Mazak
                 this.ExecuteEvent("DEFINE_MAZAK_TECHNOLOGY_LIST");
             }
 
-            this.MAZAK_TECHNOLOGY_NUMBER.Value = indi1;
-            this.FEEDRATE.Value = indi2;
-            this.FEEDRATE.IsEmptyInFormat = isrc3;
+            this.MAZAK_TECHNOLOGY_NUMBER.Value = savedTechnologyNumber;
+            this.FEEDRATE.Value = savedFeedrate;
+            this.FEEDRATE.IsEmptyInFormat = savedFeedrateIsEmptyInFormat;
 
             return true;
         }
